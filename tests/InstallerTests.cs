@@ -22,10 +22,8 @@ public class InstallerTests
 
     (int ExitCode, string Output) Run(params string[] asUser)
     {
-        var psi = new ProcessStartInfo(asUser.Length > 0 ? "setpriv" : "mono") { WorkingDirectory = Work, RedirectStandardOutput = true };
-        foreach (var argument in asUser.Length > 0 ? [.. asUser, "mono"] : Array.Empty<string>())
-            psi.ArgumentList.Add(argument);
-        psi.ArgumentList.Add(Path.Combine(Folder, "Installer.exe"));
+        string[] command = asUser.Length > 0 ? ["setpriv", .. asUser, "mono"] : ["mono"];
+        var psi = new ProcessStartInfo(command[0], [.. command[1..], Path.Combine(Folder, "Installer.exe")]) { WorkingDirectory = Work, RedirectStandardOutput = true };
         psi.Environment["HOME"] = Work;
         psi.Environment["PATH"] = Path.Combine(Folder, "stubs") + ":" + psi.Environment["PATH"];
         using var process = Process.Start(psi)!;
@@ -41,11 +39,12 @@ public class InstallerTests
     public void MachineWideInstallExtractsBothFilesAndShortcuts_AndRunsAgainOverIt()
     {
         string exe = Path.Combine(Work, "FenlaRen/Mind/fenlaren-mind.exe");
+        byte[] bundled = File.ReadAllBytes(Path.Combine(Root, "stubs/fenlaren-mind.exe"));
         var first = Run();
         Assert.Equal(0, first.ExitCode);
         Assert.Contains("Verzeichnis erstellt: FenlaRen/Mind", first.Output);
         Assert.DoesNotContain("HINWEIS", first.Output);
-        Assert.Equal(File.ReadAllBytes(Path.Combine(Root, "stubs/fenlaren-mind.exe")), File.ReadAllBytes(exe));
+        Assert.Equal(bundled, File.ReadAllBytes(exe));
         Assert.Equal(File.ReadAllBytes(Path.Combine(Root, "src/fenlaren-mind-icon.ico")), File.ReadAllBytes(Path.Combine(Work, "FenlaRen/Mind/fenlaren-mind-icon.ico")));
         Assert.Equal(Shortcut("FenlaRen/Mind"), File.ReadAllText(Path.Combine(Work, "FenlaRen/Mind.lnk")));
         Assert.Equal(Shortcut("FenlaRen/Mind"), File.ReadAllText(Path.Combine(Work, "Desktop/FenlaRen Mind.lnk")));
@@ -54,7 +53,7 @@ public class InstallerTests
         var again = Run();
         Assert.Equal(0, again.ExitCode);
         Assert.DoesNotContain("Verzeichnis erstellt", again.Output);
-        Assert.Equal(File.ReadAllBytes(Path.Combine(Root, "stubs/fenlaren-mind.exe")), File.ReadAllBytes(exe));
+        Assert.Equal(bundled, File.ReadAllBytes(exe));
     }
 
     [Fact]
