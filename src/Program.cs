@@ -171,14 +171,14 @@ class Program
 
         // PowerShell Command zum Erstellen der Verknüpfung
         string psCommand = $@"$WshShell = New-Object -ComObject WScript.Shell; " +
-            $@"$shortcut = $WshShell.CreateShortcut('{shortcutPath.Replace("\\", "\\\\\\").Replace("'", "''")}'); " +
-            $@"$shortcut.TargetPath = '{targetPath.Replace("\\", "\\\\\\").Replace("'", "''")}'; " +
-            $@"$shortcut.WorkingDirectory = '{workingDir.Replace("\\", "\\\\\\").Replace("'", "''")}';";
+            $@"$shortcut = $WshShell.CreateShortcut('{shortcutPath.Replace("'", "''")}'); " +
+            $@"$shortcut.TargetPath = '{targetPath.Replace("'", "''")}'; " +
+            $@"$shortcut.WorkingDirectory = '{workingDir.Replace("'", "''")}';";
 
         // Without IconLocation the shortcut shows the target program's own icon.
         if (File.Exists(iconPath))
         {
-            psCommand += $@"$shortcut.IconLocation = '{iconPath.Replace("\\", "\\\\\\").Replace("'", "''")}';";
+            psCommand += $@"$shortcut.IconLocation = '{iconPath.Replace("'", "''")}';";
         }
 
         // Save must come last because it writes the properties set so far to the .lnk file.
