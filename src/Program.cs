@@ -192,7 +192,11 @@ class Program
             UseShellExecute = false
         };
 
-        // Waiting lets this shortcut be written before the next step runs.
-        Process.Start(psi).WaitForExit();
+        // Waiting lets this shortcut be written before the next step runs, and a failed script
+        // fails the install.
+        var process = Process.Start(psi);
+        process.WaitForExit();
+        if (process.ExitCode != 0)
+            throw new Exception($"Verknüpfung nicht erstellt: {shortcutPath}");
     }
 }
