@@ -16,7 +16,7 @@ public class InstallerTests
         File.Copy(Path.Combine(Root, "src/bin/Debug/net48/Installer.exe"), Path.Combine(Folder, "Installer.exe"));
         Directory.CreateDirectory(Path.Combine(Folder, "stubs"));
         File.Copy(Path.Combine(Root, "stubs/powershell.exe"), Path.Combine(Folder, "stubs/powershell.exe"));
-        // A backslash in the working folder's name reaches every shortcut path, as on Windows.
+        // A backslash in the working folder's name, which is HOME, reaches the shortcut paths, as on Windows.
         Work = Directory.CreateDirectory(Path.Combine(Folder, @"work\folder")).FullName;
         File.SetUnixFileMode(Work, (UnixFileMode)0b111_111_111);
     }
